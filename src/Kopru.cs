@@ -42,8 +42,8 @@ namespace LorvaRia.Kopru
                 if (File.Exists(Dosya)) a = js.Deserialize<Ayarlar>(File.ReadAllText(Dosya, Encoding.UTF8));
             }
             catch { }
-            if (a == null) a = new Ayarlar { Port = 17280, OtomatikBaslat = true };
-            if (a.Port <= 0) a.Port = 17280;
+            if (a == null) a = new Ayarlar { Port = Surum.VarsayilanPort, OtomatikBaslat = true };
+            if (a.Port <= 0) a.Port = Surum.VarsayilanPort;
             if (string.IsNullOrEmpty(a.Anahtar)) a.Anahtar = YeniAnahtar();
             a.Kaydet();
             return a;
@@ -77,6 +77,64 @@ namespace LorvaRia.Kopru
                 File.AppendAllText(Gunluk, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + satir + Environment.NewLine, Encoding.UTF8);
             }
             catch { }
+        }
+    }
+
+    // ------------------------------------------------------------------ yazıcı
+    // fiş yazıcısına ham (RAW) veri: Windows biriktiricisi (winspool.drv) üzerinden, baytlar değişmeden
+    public static class HamYazici
+    {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class BelgeBilgisi
+        {
+            public string Ad;
+            public string CikisDosyasi;
+            public string VeriTuru;
+        }
+
+        [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool OpenPrinter(string yazici, out IntPtr h, IntPtr varsayilan);
+        [DllImport("winspool.drv", SetLastError = true)]
+        private static extern bool ClosePrinter(IntPtr h);
+        [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern int StartDocPrinter(IntPtr h, int seviye, [In] BelgeBilgisi bilgi);
+        [DllImport("winspool.drv", SetLastError = true)]
+        private static extern bool EndDocPrinter(IntPtr h);
+        [DllImport("winspool.drv", SetLastError = true)]
+        private static extern bool StartPagePrinter(IntPtr h);
+        [DllImport("winspool.drv", SetLastError = true)]
+        private static extern bool EndPagePrinter(IntPtr h);
+        [DllImport("winspool.drv", SetLastError = true)]
+        private static extern bool WritePrinter(IntPtr h, byte[] veri, int uzunluk, out int yazilan);
+
+        public static List<string> Liste()
+        {
+            List<string> l = new List<string>();
+            foreach (string ad in PrinterSettings.InstalledPrinters) l.Add(ad);
+            return l;
+        }
+
+        public static string Varsayilan()
+        {
+            return new PrinterSettings().PrinterName;
+        }
+
+        public static void Gonder(string yazici, byte[] veri, string belge)
+        {
+            IntPtr h;
+            if (!OpenPrinter(yazici, out h, IntPtr.Zero)) throw new Exception("Yazıcı açılamadı: " + yazici);
+            try
+            {
+                if (StartDocPrinter(h, 1, new BelgeBilgisi { Ad = belge, VeriTuru = "RAW" }) == 0)
+                    throw new Exception("Yazıcıda belge başlatılamadı: " + yazici);
+                StartPagePrinter(h);
+                int yazilan;
+                bool tamam = WritePrinter(h, veri, veri.Length, out yazilan) && yazilan == veri.Length;
+                EndPagePrinter(h);
+                EndDocPrinter(h);
+                if (!tamam) throw new Exception("Yazıcıya veri eksik gönderildi: " + yazici);
+            }
+            finally { ClosePrinter(h); }
         }
     }
 
@@ -338,7 +396,7 @@ namespace LorvaRia.Kopru
                 Dictionary<string, object> d = new Dictionary<string, object>();
                 d["ok"] = true;
                 d["urun"] = "LorvaRia Köprü";
-                d["surum"] = "1.0.0";
+                d["surum"] = Surum.No;
                 d["eslesti"] = AnahtarDogru(i);
                 return d;
             }
@@ -523,7 +581,7 @@ namespace LorvaRia.Kopru
 
             ikon = new NotifyIcon();
             ikon.Icon = ic;
-            ikon.Text = "LorvaRia Köprü 1.0.0 (port " + ayar.Port + ")";
+            ikon.Text = "LorvaRia Köprü " + Surum.No + " (port " + ayar.Port + ")";
             ikon.ContextMenuStrip = menu;
             ikon.Visible = true;
             ikon.DoubleClick += delegate(object o, EventArgs e) { AnahtarGoster(); };
@@ -539,7 +597,7 @@ namespace LorvaRia.Kopru
                 "Eşleştirme anahtarı (panoya kopyalandı):\n\n" + ayar.Anahtar +
                 "\n\nFenveren POS > Kasa > Ayarlar > Cihazlar bölümüne yapıştırın." +
                 "\nKöprü adresi: http://127.0.0.1:" + ayar.Port,
-                "LorvaRia Köprü 1.0.0", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                "LorvaRia Köprü " + Surum.No, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private static void Baslangic(bool acik)
