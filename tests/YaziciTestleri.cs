@@ -22,11 +22,12 @@ namespace LorvaRia.Kopru.Testler
         public void Yazdir_baytlari_varsayilan_yaziciya_aynen_ulastirir()
         {
             string dosya = Path.Combine(Ortak.Kok(), "stubs", "yazici.bin");
-            long once = File.Exists(dosya) ? new FileInfo(dosya).Length : 0;
+            Func<long> uzunluk = () => File.Exists(dosya) ? new FileInfo(dosya).Length : 0;
+            long once = uzunluk();
             byte[] veri = { 0x1b, 0x40, 0x4d, 0x65, 0x72, 0x68, 0x61, 0x62, 0x61, 0x0a, 0x1d, 0x56, 0x00 };
             Yanit y = Ortak.Iste("POST", "/yazdir", "{\"veri\":\"" + Convert.ToBase64String(veri) + "\"}");
             Assert.Equal(true, y.Json["ok"]);
-            Ortak.Bekle(() => new FileInfo(dosya).Length >= once + veri.Length);
+            Ortak.Bekle(() => uzunluk() >= once + veri.Length);
             Assert.Equal(veri, File.ReadAllBytes(dosya).Skip((int)once).ToArray());
         }
 
