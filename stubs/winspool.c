@@ -3,9 +3,7 @@
    verilir; CUPS'un tanımadığı yazıcı açılamaz. stubs/kur.sh bunu libwinspool.drv.so olarak derler. */
 #include <cups/cups.h>
 #include <stdint.h>
-#include <stdlib.h>
 
-typedef struct { cups_dest_t *hedef; int is; } Yazici;
 typedef struct { const uint16_t *ad, *cikis_dosyasi, *veri_turu; } BelgeBilgisi;
 
 /* UTF-16 -> UTF-8 (yalnız BMP; yazıcı ve belge adları için yeter) */
@@ -20,44 +18,40 @@ static void utf8(const uint16_t *w, char *c, size_t n)
     c[i] = 0;
 }
 
-int OpenPrinterW(const uint16_t *yazici, Yazici **h, void *varsayilan)
+int OpenPrinterW(const uint16_t *yazici, cups_dest_t **h, void *varsayilan)
 {
     char ad[512];
     utf8(yazici, ad, sizeof ad);
-    cups_dest_t *d = cupsGetNamedDest(CUPS_HTTP_DEFAULT, ad, NULL);
-    if (!d) return 0;
-    *h = calloc(1, sizeof **h);
-    (*h)->hedef = d;
-    return 1;
+    *h = cupsGetNamedDest(CUPS_HTTP_DEFAULT, ad, NULL);
+    return *h != NULL;
 }
 
-int ClosePrinter(Yazici *h)
+int ClosePrinter(cups_dest_t *h)
 {
-    cupsFreeDests(1, h->hedef);
-    free(h);
+    cupsFreeDests(1, h);
     return 1;
 }
 
-uint32_t StartDocPrinterW(Yazici *h, uint32_t seviye, const BelgeBilgisi *bilgi)
+uint32_t StartDocPrinterW(cups_dest_t *h, uint32_t seviye, const BelgeBilgisi *bilgi)
 {
     char ad[512];
     utf8(bilgi->ad, ad, sizeof ad);
-    h->is = cupsCreateJob(CUPS_HTTP_DEFAULT, h->hedef->name, ad, 0, NULL);
-    if (h->is <= 0 || cupsStartDocument(CUPS_HTTP_DEFAULT, h->hedef->name, h->is, ad, CUPS_FORMAT_RAW, 1) != HTTP_STATUS_CONTINUE)
+    int is = cupsCreateJob(CUPS_HTTP_DEFAULT, h->name, ad, 0, NULL);
+    if (is <= 0 || cupsStartDocument(CUPS_HTTP_DEFAULT, h->name, is, ad, CUPS_FORMAT_RAW, 1) != HTTP_STATUS_CONTINUE)
         return 0;
-    return (uint32_t)h->is;
+    return (uint32_t)is;
 }
 
-int StartPagePrinter(Yazici *h) { return 1; }
-int EndPagePrinter(Yazici *h) { return 1; }
+int StartPagePrinter(cups_dest_t *h) { return 1; }
+int EndPagePrinter(cups_dest_t *h) { return 1; }
 
-int WritePrinter(Yazici *h, const void *veri, uint32_t uzunluk, uint32_t *yazilan)
+int WritePrinter(cups_dest_t *h, const void *veri, uint32_t uzunluk, uint32_t *yazilan)
 {
     *yazilan = cupsWriteRequestData(CUPS_HTTP_DEFAULT, veri, uzunluk) == HTTP_STATUS_CONTINUE ? uzunluk : 0;
     return *yazilan == uzunluk;
 }
 
-int EndDocPrinter(Yazici *h)
+int EndDocPrinter(cups_dest_t *h)
 {
-    return cupsFinishDocument(CUPS_HTTP_DEFAULT, h->hedef->name) == IPP_STATUS_OK;
+    return cupsFinishDocument(CUPS_HTTP_DEFAULT, h->name) == IPP_STATUS_OK;
 }
