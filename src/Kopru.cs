@@ -170,30 +170,35 @@ namespace LorvaRia.Kopru
                     // boşsa isteği hiç gönderme
                     if (!string.IsNullOrEmpty(istek)) s.Write(Regex.Unescape(istek));
 
-                    // okuyabildiğimiz kadarını biriktir; ağırlık ve satır sonu görülünce dön,
-                    // değilse zaman aşımına kadar beklemeye devam et
+                    // okuyabildiğimiz kadarını biriktir; tamamlanmış bir satırda ağırlık görülünce dön,
+                    // değilse zaman aşımına kadar beklemeye devam et (akan tartıda son satır yarım gelebilir)
                     int zamanAsimi = Sayi(b, "zaman_asimi", 1500);
                     StringBuilder biriken = new StringBuilder();
                     DateTime son = DateTime.Now.AddMilliseconds(zamanAsimi);
                     string agirlik = null;
+                    string okunan = "";
                     while (DateTime.Now < son)
                     {
                         try { biriken.Append(s.ReadExisting()); }
                         catch (TimeoutException) { }
-                        agirlik = AgirlikBul(biriken.ToString());
-                        if (agirlik != null && biriken.ToString().IndexOf('\n') >= 0) break;
+                        okunan = biriken.ToString();
+                        okunan = okunan.Substring(0, okunan.LastIndexOf('\n') + 1);
+                        agirlik = AgirlikBul(okunan);
+                        if (agirlik != null) break;
                         Thread.Sleep(60);
                     }
+                    // satır sonu hiç gelmediyse biriken her şey okunur
+                    if (agirlik == null) agirlik = AgirlikBul(okunan = biriken.ToString());
                     if (agirlik == null)
                         throw new Exception("Teraziden okuma alınamadı. Port, hız ve istek karakterini kontrol edin. Gelen: " + Kirp(biriken.ToString()));
 
                     double kg = double.Parse(agirlik.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
                     // birimi gram basan tartılar: "1500 g" → 1,5 kg
-                    if (Regex.IsMatch(biriken.ToString(), @"\d\s*g\b") && !Regex.IsMatch(biriken.ToString(), "kg", RegexOptions.IgnoreCase)) kg = kg / 1000.0;
+                    if (Regex.IsMatch(okunan, @"\d\s*g\b") && !Regex.IsMatch(okunan, "kg", RegexOptions.IgnoreCase)) kg = kg / 1000.0;
 
                     Dictionary<string, object> r = new Dictionary<string, object>();
                     r["kg"] = Math.Round(kg, 3);
-                    r["sabit"] = !Regex.IsMatch(biriken.ToString(), "\\bUS\\b|unstable|MOT", RegexOptions.IgnoreCase);
+                    r["sabit"] = !Regex.IsMatch(okunan, "\\bUS\\b|unstable|MOT", RegexOptions.IgnoreCase);
                     r["ham"] = Kirp(biriken.ToString());
                     return r;
                 }

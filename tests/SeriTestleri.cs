@@ -22,6 +22,13 @@ namespace LorvaRia.Kopru.Testler
                 Assert.Equal(true, y.Json["sabit"]);
                 Assert.Equal("W", t.Gelen);
             }
+            // sürekli basan tartı: satırın ardından yarım gelen sonraki okuma sayılmaz
+            using (Terazi akan = new Terazi("ST,GS,+  1.250kg\\r\\nUS,GS,+  1.2"))
+            {
+                Yanit y = Tart(akan);
+                Assert.Equal(1.25m, y.Json["kg"]);
+                Assert.Equal(true, y.Json["sabit"]);
+            }
         }
 
         [Fact]
