@@ -151,8 +151,7 @@ namespace LorvaRia.Kopru
             string parite = Metin(b, "parite");
             if (parite == "even") s.Parity = Parity.Even;
             if (parite == "odd") s.Parity = Parity.Odd;
-            int vb = Sayi(b, "veri_biti", 8);
-            if (vb == 7) s.DataBits = 7;
+            if (Sayi(b, "veri_biti", 8) == 7) s.DataBits = 7;
             s.ReadTimeout = 200;
             s.WriteTimeout = 1000;
             s.Encoding = Encoding.ASCII;
@@ -542,8 +541,7 @@ namespace LorvaRia.Kopru
             h.Append("HTTP/1.1 " + kod + " " + durum + "\r\n");
             h.Append("Content-Type: application/json; charset=utf-8\r\n");
             h.Append("Content-Length: " + gov.Length + "\r\n");
-            string izinVerilenKaynak = string.IsNullOrEmpty(origin) ? "*" : origin;
-            h.Append("Access-Control-Allow-Origin: " + izinVerilenKaynak + "\r\n");
+            h.Append("Access-Control-Allow-Origin: " + (string.IsNullOrEmpty(origin) ? "*" : origin) + "\r\n");
             h.Append("Vary: Origin\r\n");
             h.Append("Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n");
             h.Append("Access-Control-Allow-Headers: Content-Type, X-Kopru-Anahtar\r\n");
