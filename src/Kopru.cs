@@ -300,8 +300,8 @@ namespace LorvaRia.Kopru
 
         public static IOkc Bul(string marka)
         {
-            IOkc ok;
-            if (marka != null && Markalar.TryGetValue(marka, out ok)) return ok;
+            IOkc okc;
+            if (marka != null && Markalar.TryGetValue(marka, out okc)) return okc;
             throw new Exception("Tanımsız yazarkasa markası: " + marka);
         }
     }
@@ -548,8 +548,8 @@ namespace LorvaRia.Kopru
             h.Append("Access-Control-Allow-Private-Network: true\r\n");
             h.Append("Access-Control-Max-Age: 600\r\n");
             h.Append("Connection: close\r\n\r\n");
-            byte[] basar = Encoding.ASCII.GetBytes(h.ToString());
-            ns.Write(basar, 0, basar.Length);
+            byte[] bas = Encoding.ASCII.GetBytes(h.ToString());
+            ns.Write(bas, 0, bas.Length);
             if (gov.Length > 0) ns.Write(gov, 0, gov.Length);
             ns.Flush();
         }
