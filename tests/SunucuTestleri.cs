@@ -82,7 +82,7 @@ namespace LorvaRia.Kopru.Testler
         {
             File.WriteAllText(Ayarlar.Dosya, "{\"Port\":0}");
             Ayarlar a = Ayarlar.Yukle();
-            Assert.Equal(17280, a.Port);
+            Assert.Equal(Surum.VarsayilanPort, a.Port);
             Assert.Matches("^[A-Z2-9]{4}-[A-Z2-9]{4}$", a.Anahtar);
             Assert.Equal(a.Anahtar, Ayarlar.Yukle().Anahtar);
         }

@@ -30,7 +30,7 @@ namespace LorvaRia.Kopru.Testler
             Assert.Null(Registry.CurrentUser.OpenSubKey(Run).GetValue("RalbeRia"));
 
             menu.First(m => m.Text == "Çıkış").PerformClick();
-            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 17383));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", ayar.Port));
         }
     }
 }
